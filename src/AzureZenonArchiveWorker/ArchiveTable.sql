@@ -1,0 +1,2 @@
+-- One table per zenon project and archive, named <project>_<archive>
+CREATE TABLE [PROJECT_ARCHIVE] ([VARIABLE] INT, [CALCULATION] INT, [TIMESTAMP_S] INT, [TIMESTAMP_MS] INT, [VALUE] FLOAT, [STATUS] INT, [GUID] VARCHAR(36), [STRVALUE] VARCHAR(255));
