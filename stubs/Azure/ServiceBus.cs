@@ -75,10 +75,15 @@ namespace Microsoft.ServiceBus.Messaging
             {
                 var files = new DirectoryInfo(_strFolder).GetFiles().OrderBy(f => f.LastWriteTimeUtc).ThenBy(f => f.Name, StringComparer.Ordinal).Select(f => f.FullName).ToList();
                 _handedOut.IntersectWith(files);
-                string strFile = files.FirstOrDefault(_handedOut.Add);
-                if (strFile != null || DateTime.UtcNow >= dtEnd)
+                string strFile = files.FirstOrDefault(s => !_handedOut.Contains(s));
+                if (strFile != null)
                 {
-                    return strFile == null ? null : new BrokeredMessage { _strFile = strFile };
+                    _handedOut.Add(strFile);
+                    return new BrokeredMessage { _strFile = strFile };
+                }
+                if (DateTime.UtcNow >= dtEnd)
+                {
+                    return null;
                 }
                 Thread.Sleep(100);
             }
