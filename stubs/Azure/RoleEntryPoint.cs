@@ -1,8 +1,6 @@
 // Stand-in for the Azure role runtime (Microsoft.WindowsAzure.ServiceRuntime)
 namespace Microsoft.WindowsAzure.ServiceRuntime
 {
-    using System.Threading;
-
     /// <summary>
     /// Base class of a role that the host starts with OnStart, then Run, and stops with OnStop
     /// </summary>
@@ -13,10 +11,7 @@ namespace Microsoft.WindowsAzure.ServiceRuntime
             return true;
         }
 
-        public virtual void Run()
-        {
-            Thread.Sleep(Timeout.Infinite);
-        }
+        public abstract void Run();
 
         public virtual void OnStop()
         {
